@@ -6,7 +6,7 @@ using System.Diagnostics;using System.Security.Cryptography.X509Certificates;usi
 public sealed class WindowsHost:IInstallHost{
  private static readonly string Data=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"NorraRo","RustDesk");
  private static readonly string Client=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"RustDesk","rustdesk.exe");
- private bool upgradeSource;
+ private InstalledBinaryKind? found;
  public static bool IsAdmin(){using var identity=WindowsIdentity.GetCurrent();return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);}
  public void Log(string message){Directory.CreateDirectory(Data);File.AppendAllText(Path.Combine(Data,"setup.log"),$"{DateTimeOffset.Now:O} {message}{Environment.NewLine}");}
  /// <summary>
@@ -15,8 +15,8 @@ public sealed class WindowsHost:IInstallHost{
  /// </summary>
  public async Task Preflight(SetupConfig config){if(!Environment.Is64BitOperatingSystem)throw new PlatformNotSupportedException("RustDesk 1.5.0 benötigt ein 64-Bit-Windows.");
   foreach(var (server,port) in new[]{(config.IdServer,21116),(config.RelayServer,21117)}){var endpoint=SetupConfig.Endpoint(server,port);using var client=new System.Net.Sockets.TcpClient();try{await client.ConnectAsync(endpoint.Host,endpoint.Port).WaitAsync(TimeSpan.FromSeconds(5));}catch(Exception ex) when(ex is System.Net.Sockets.SocketException or TimeoutException){throw new IOException($"Der NorraRo-Server {server} ist nicht erreichbar.",ex);}}}
- public async Task<string?> PrepareUpgrade(){if(!File.Exists(Client))return null;upgradeSource=Installed()==InstalledBinaryKind.UpgradeSource;return await RunClient("--get-id");}
- public async Task EnsureInstalled(){if(File.Exists(Client)&&Installed()==InstalledBinaryKind.Current)return;await Install("rustdesk.exe",InstallWorkflow.Version);if(Installed()!=InstalledBinaryKind.Current)throw new InvalidOperationException("RustDesk 1.5.0 wurde nicht installiert.");}
+ public async Task<string?> PrepareUpgrade(){if(!File.Exists(Client))return null;found=Installed();return await RunClient("--get-id");}
+ public async Task EnsureInstalled(){if(found==InstalledBinaryKind.Current)return;await Install("rustdesk.exe",InstallWorkflow.Version);if(Installed()!=InstalledBinaryKind.Current)throw new InvalidOperationException("RustDesk 1.5.0 wurde nicht installiert.");}
  public async Task EnsureService(){if(!NativeService.Exists())await RunClient("--install-service");NativeService.Automatic();NativeService.Start();await WaitForService(4);}
  public Task<string> RunClient(params string[] args)=>ProcessRunner.Execute(new ProcessStartInfo(Client,string.Join(" ",args.Select(a=>"\""+a+"\""))){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true},TimeSpan.FromSeconds(60));
  public async Task RestartService(){NativeService.Stop();await WaitForService(1);NativeService.Start();await WaitForService(4);}
@@ -26,7 +26,7 @@ public sealed class WindowsHost:IInstallHost{
  /// Only an upgrade from the pinned 1.4.9 goes back to it. After a fresh install or over a current
  /// client there is no earlier version to restore.
  /// </summary>
- public async Task RollbackUpgrade(){if(!upgradeSource)return;await Install("rustdesk-rollback.exe",InstallWorkflow.UpgradeSourceVersion);if(Installed()!=InstalledBinaryKind.UpgradeSource)throw new InvalidOperationException("RustDesk 1.4.9 wurde nicht wiederhergestellt.");}
+ public async Task RollbackUpgrade(){if(found!=InstalledBinaryKind.UpgradeSource)return;await Install("rustdesk-rollback.exe",InstallWorkflow.UpgradeSourceVersion);if(Installed()!=InstalledBinaryKind.UpgradeSource)throw new InvalidOperationException("RustDesk 1.4.9 wurde nicht wiederhergestellt.");}
  private static Task Save<T>(string name,T value){Directory.CreateDirectory(Data);File.WriteAllText(Path.Combine(Data,name),JsonSerializer.Serialize(value));return Task.CompletedTask;}
  /// <summary>
  /// State 1 is stopped and 4 is running. The service gets 30 seconds to get there.
