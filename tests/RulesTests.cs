@@ -1,4 +1,6 @@
 using System.Diagnostics;using System.Text;using System.Text.Json;using NorraRo.RustDesk.Setup;using Xunit;
+// Mono 6.8's JIT can crash (SIGSEGV in its metadata reader) when test classes start in parallel.
+[assembly:CollectionBehavior(DisableTestParallelization=true)]
 public class RulesTests{
  internal static readonly SetupConfig Config=new("id.norraro.example","relay.norraro.example:21117",Convert.ToBase64String(new byte[32]));
  [Fact]public void SetupConfigRefusesBadServersAndKeysAndExportsTheClientFormat(){
